@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using Shared.Client;
+using Shared.Client.App.Interfaces;
+
+namespace Stratus.OsxClient.Shared
+{
+    /// <summary>
+    /// Backs ISettingsManager with UserSettings under fixed key names; renaming a constant orphans
+    /// values already stored.
+    /// </summary>
+    public class DefaultsManager : ISettingsManager
+    {
+        private const string CONTROLLER_URL = "controller_url";
+        private const string SELECTED_PROVIDER = "selected_provider";
+        private const string RUN_SCRIPT_TIMEOUT = "run_script_timeout";
+        private const string AUTOSTART = "autostart";
+        private const string AUTOSAML = "autosaml";
+        private const string DISPLAY_NAME = "display_name";
+        private const string PENDING_UPDATE = "pending_update";
+        private const string USER_APPROVAL = "user_approval";
+        private const string PROFILE = "profile";
+
+        private readonly UserSettings userSettings = new UserSettings();
+
+        public DefaultsManager()
+        {
+            // Only the script timeout can be changed by the user; it defaults to 5000. The other
+            // timeout values are fixed.
+            TimeoutSettings = new TimeoutSettings(25, 10, 100, userSettings.GetInteger(RUN_SCRIPT_TIMEOUT, 5000), 5000, 300000);
+        }
+        public bool IsService { get; set; }
+
+        public Uri ControllerUrl
+        {
+            get
+            {
+                var value = userSettings.GetString(CONTROLLER_URL, null);
+                // An empty string is treated the same as a missing URL, but a malformed value
+                // throws UriFormatException.
+                return string.IsNullOrEmpty(value) ? null : new Uri(value);
+            }
+            set
+            {
+                // Assigning null removes the key, so the getter then falls back to its default
+                // again.
+                if (value != null)
+                {
+                    userSettings.SetString(CONTROLLER_URL, value.ToString());
+                }
+                else
+                {
+                    userSettings.Remove(CONTROLLER_URL);
+                }
+            }
+        }
+
+        public byte[] SelectedProvider
+        {
+            get => userSettings.GetBytes(SELECTED_PROVIDER);
+            set
+            {
+                if (value != null)
+                {
+                    userSettings.SetBytes(SELECTED_PROVIDER, value);
+                }
+                else
+                {
+                    userSettings.Remove(SELECTED_PROVIDER);
+                }
+            }
+        }
+
+        public bool DefaultRememberMe => false;
+
+        public string PreferredAuthenticationCertificateName => null;
+
+        public bool AutoStart
+        {
+            get => userSettings.GetBool(AUTOSTART);
+            set => userSettings.SetBool(AUTOSTART, value);
+        }
+
+        public bool AutoSaml
+        {
+            get => userSettings.GetBool(AUTOSAML);
+            set => userSettings.SetBool(AUTOSAML, value);
+        }
+
+        public string DisplayName
+        {
+            get => userSettings.GetString(DISPLAY_NAME, null);
+            set => userSettings.SetString(DISPLAY_NAME, value);
+        }
+        
+        public string Profile
+        {
+            get => userSettings.GetString(PROFILE, null);
+            set => userSettings.SetString(PROFILE, value);
+        }
+
+        public bool HasPendingVersionUpdate
+        {
+            get => userSettings.GetBool(PENDING_UPDATE);
+            set => userSettings.SetBool(PENDING_UPDATE, value);
+        }
+
+        public bool HasUserApproval
+        {
+            get => userSettings.GetBool(USER_APPROVAL);
+            set => userSettings.SetBool(USER_APPROVAL, value);
+        }
+
+        public string ManagedAppConfig { get; set; }
+
+        public TimeoutSettings TimeoutSettings { get; private set; }
+
+        /// <summary>
+        /// The trailing separator is part of the value, so callers may append file names directly.
+        /// </summary>
+        public string ScriptsPath => Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".evsatixsdp", "scripts")  + Path.DirectorySeparatorChar;
+        public string InstallerDownloadDestinationPath => "/tmp/.evsatixsdp-updates/";
+        public string InstallerDownloadTemporaryPath =>  Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".evsatixsdp", "updates")  + Path.DirectorySeparatorChar;
+        
+        public void Wipe()
+        {
+            userSettings.Wipe();
+        }
+    }
+}
