@@ -20,6 +20,7 @@ namespace Stratus.OsxClient.CommandLine
             _defaultBuilder = Create();
         }
         public override Func<string> RequiredWord => () => "Required.";
+        public override Func<string> OptionGroupWord => _defaultBuilder.OptionGroupWord;
         public override Func<string> ErrorsHeadingText => () => "ERRORS(S):";
         public override Func<string> UsageHeadingText => () => "EXAMPLES:";
         public override Func<bool, string> HelpCommandText => _defaultBuilder.HelpCommandText;

@@ -6,7 +6,6 @@ using System.Security;
 using Foundation;
 using Newtonsoft.Json;
 using Security;
-using Shared;
 using Shared.Debug;
 using Shared.Utility.Json;
 
