@@ -6,7 +6,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Service;
 using Shared.Debug;
-using Shared.Logging.Interfaces;
 using Shared.Openssl;
 using Shared.Utility.Thread;
 using Mono.Unix;
