@@ -51,7 +51,17 @@ namespace Stratus.LinuxClient.Shared.Service
         
         private void OnNewConnection(IAsyncResult ar)
         {
-            var socketCommunication = new SocketCommunication(((Socket) ar.AsyncState).EndAccept(ar), "Server connection");
+            Socket accepted;
+            try
+            {
+                accepted = ((Socket) ar.AsyncState).EndAccept(ar);
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+                // Dispose closed the listening socket: no more connections.
+                return;
+            }
+            var socketCommunication = new SocketCommunication(accepted, "Server connection");
             OnConnectionOpen?.Invoke(socketCommunication);
             // Re-arms the accept only after the open handler returns, so connections are
             // dispatched one at a time on this callback.
