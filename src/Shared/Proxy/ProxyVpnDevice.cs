@@ -67,7 +67,7 @@ namespace Shared.Proxy
         public string PacFile()
         {
             return "function FindProxyForURL(url, host) {\n" +
-                   $"    var routed = {JsonConvert.SerializeObject(_routes.ToList())};\n" +
+                   $"    var routed = {JsonConvert.SerializeObject(_routes.Select(route => route.ToLowerInvariant()))};\n" +
                    $"    if (routed.indexOf(host.toLowerCase()) >= 0) return \"PROXY {_host}:{_proxyPort}\";\n" +
                    "    return \"DIRECT\";\n}\n";
         }

@@ -138,7 +138,7 @@ namespace Shared.Client.Service
                         }
                     }
                 }
-                catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException || e is IOException)
+                catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException || e is IOException || e is OperationCanceledException)
                 {
                     return null;
                 }
