@@ -30,10 +30,7 @@ namespace Tests
                 var client = TestEnvironment.InBackground(() => Program.RunClient(new SettingsManager(), false, new ManualResetEvent(false)));
                 using (var ui = UiClient.Unix())
                 {
-                    ui.Answer(ui.Action("ControllerUrlRequest"), new {controllerUrl = controller.Address});
-                    ui.Answer(ui.Action("CredentialsRequest"), new {username = "alice", password = "secret"});
-                    ui.Answer(ui.Action("TrustCertificateRequest"), new { });
-                    ui.Action("SignedInStatusAction");
+                    ui.SignIn(controller);
                     Assert.Equal(new[] {"intranet.example"}, driver.Tunnel.Routes);
                     TestEnvironment.Until(() => controller.ClaimsOf("alice").Any(c => (string) c["scripts"]?["probe.sh"] == "scripted"),
                         "claims with the script's output");
@@ -153,7 +150,8 @@ namespace Tests
                 File.WriteAllText(downloads + "client.deb", "an older package of another size");
                 var ui = new ActionCenter(new BasicShortcutHandler(), ClientType.User);
                 var temporary = Directory.CreateTempSubdirectory("update").FullName + "/";
-                new LinuxVersionUpdateLogic(ui, temporary, downloads).TriggerVersionUpdate(controller.OfferUpdate("client.deb"));
+                var logic = new LinuxVersionUpdateLogic(ui, temporary, downloads);
+                logic.TriggerVersionUpdate(controller.OfferUpdate("client.deb"));
 
                 TestEnvironment.Until(() => ui.PendingActions.Any(), "the update offer");
                 var offer = Assert.IsType<NewClientUpdateAction>(ui.PendingActions.Single());
@@ -163,6 +161,9 @@ namespace Tests
 
                 ui.Cancel(offer.Id);
                 Assert.Empty(ui.PendingActions);
+                logic.ConfirmVersionUpdate();
+                Assert.Equal(offer.UpdateLink, Assert.IsType<NewClientUpdateAction>(ui.PendingActions.Single()).UpdateLink);
+                ui.Cancel(ui.PendingActions.Single().Id);
 
                 var unsigned = Directory.CreateTempSubdirectory("update").FullName + "/";
                 new LinuxVersionUpdateLogic(ui, unsigned, downloads).TriggerVersionUpdate(controller.OfferUpdate("bad.deb", otherSigner: true));

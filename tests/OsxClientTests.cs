@@ -194,10 +194,7 @@ namespace Tests
                 using (var ui = UiClient.Unix())
                 {
                     Assert.Equal("Background", (string) ui.WaitFor("hello")["clientType"]);
-                    ui.Answer(ui.Action("ControllerUrlRequest"), new {controllerUrl = controller.Address});
-                    ui.Answer(ui.Action("CredentialsRequest"), new {username = "alice", password = "secret"});
-                    ui.Answer(ui.Action("TrustCertificateRequest"), new { });
-                    ui.Action("SignedInStatusAction");
+                    ui.SignIn(controller);
 
                     Assert.Contains("Enabled: Yes", TestEnvironment.Run("networksetup", "-getautoproxyurl Wi-Fi"));
                     Assert.Contains("PROXY localhost:3128", Request(3198, "GET /proxy.pac HTTP/1.1\r\n\r\n"));

@@ -272,6 +272,17 @@ namespace Tests
 
         public JObject Action(string name) => WaitFor("action", name);
 
+        /// <summary>
+        /// Gives the controller's address, alice's credentials and trust, as a new client asks.
+        /// </summary>
+        public void SignIn(TestController controller)
+        {
+            Answer(Action("ControllerUrlRequest"), new {controllerUrl = controller.Address});
+            Answer(Action("CredentialsRequest"), new {username = "alice", password = "secret"});
+            Answer(Action("TrustCertificateRequest"), new { });
+            Action("SignedInStatusAction");
+        }
+
         public void Answer(JObject action, object data) => Send(new {type = "answer", id = (int) action["id"], data});
 
         public void Send(object message) => _connection.Send(JsonConvert.SerializeObject(message));
