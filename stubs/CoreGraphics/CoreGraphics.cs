@@ -6,9 +6,7 @@ namespace CoreGraphics
 {
     public enum CGEventSourceStateID
     {
-        Private = -1,
-        CombinedSession = 0,
-        HidSystem = 1
+        CombinedSession = 0
     }
 
     public enum CGEventType : uint

@@ -29,21 +29,14 @@ namespace Security
     public enum SecAccessible
     {
         Invalid,
-        WhenUnlocked,
-        AfterFirstUnlock,
-        Always
+        WhenUnlocked
     }
 
     public enum SecTrustResult
     {
-        Invalid,
-        Proceed,
-        Confirm,
-        Deny,
-        Unspecified,
-        RecoverableTrustFailure,
-        FatalTrustFailure,
-        ResultOtherError
+        Proceed = 1,
+        Unspecified = 4,
+        RecoverableTrustFailure = 5
     }
 
     public class SecRecord
