@@ -97,7 +97,7 @@ namespace Foundation
             }
         }
 
-        public string StringForKey(string key) => Load()[key]?.Type == JTokenType.String ? (string) Load()[key] : null;
+        public string StringForKey(string key) => Load()[key] is JValue {Type: JTokenType.String} value ? (string) value : null;
 
         public nint IntForKey(string key) => Load()[key] is JValue value && long.TryParse(value.ToString(), out var number) ? (nint) number : 0;
 

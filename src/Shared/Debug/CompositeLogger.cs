@@ -42,9 +42,17 @@ namespace Shared.Debug
             _colored = colored;
         }
 
+        /// <summary>
+        /// One log line: "time [LEVEL] text".
+        /// </summary>
+        internal static string Line(DateTime time, LogLevel level, string output)
+        {
+            return $"{time:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] {output}";
+        }
+
         public void Log(DateTime time, LogLevel level, string output)
         {
-            var line = $"{time:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] {output}";
+            var line = Line(time, level, output);
             lock (_lock)
             {
                 if (_colored)
@@ -87,7 +95,7 @@ namespace Shared.Debug
             var path = Path.Combine(_directory, $"{_prefix}-{time:yyyyMMdd}.log");
             lock (_lock)
             {
-                File.AppendAllText(path, $"{time:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] {output}{Environment.NewLine}");
+                File.AppendAllText(path, ConsoleLog.Line(time, level, output) + Environment.NewLine);
             }
         }
     }
