@@ -55,6 +55,8 @@ namespace Tests
         {
             TestEnvironment.NewHome();
             var driver = new TestDriver();
+            // Every local user's client connects to the root service.
+            Assert.True(File.GetUnixFileMode(Program.DriverSocketPath).HasFlag(UnixFileMode.OtherWrite));
             var connections = new UnixSocketClientFactory(Program.DriverSocketPath, 5);
             var first = connections.Create();
             using (var second = connections.Create())

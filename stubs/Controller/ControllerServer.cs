@@ -1,4 +1,4 @@
-// Stand-in for the controller server (DESIGN §4) that the clients sign in to, on 127.0.0.1 only.
+// Stand-in for the controller server that the clients sign in to, on 127.0.0.1 only.
 // HTTPS with a self-signed certificate it makes once and writes as PEM to CertificatePath (the
 // key beside it, as .pfx); users, their routes, the scripts and the offered client update come
 // from a JSON file that is read again on every request; update files are served over plain HTTP

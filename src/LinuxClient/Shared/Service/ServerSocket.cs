@@ -42,6 +42,8 @@ namespace Stratus.LinuxClient.Shared.Service
                 File.Delete(_unixFile);
             _listenSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
             _listenSocket.Bind(ep);
+            // Every local user's client connects to this one driver, and connecting needs write access.
+            Syscall.chmod(_unixFile, FilePermissions.DEFFILEMODE);
  
             // Allows up to 100 pending connections to queue before accepts are serviced.
             _listenSocket.Listen(100);
