@@ -48,6 +48,19 @@ namespace Tests
                 }
                 Assert.Equal(0, again.Result);
             }
+
+            TestEnvironment.NewHome();
+            var machineId = File.ReadAllBytes("/etc/machine-id");
+            try
+            {
+                // As on first boot: the device ID is a random one.
+                File.WriteAllText("/etc/machine-id", "");
+                Assert.True(Guid.TryParse(new SystemInfo().DeviceInfo.DeviceId, out _));
+            }
+            finally
+            {
+                File.WriteAllBytes("/etc/machine-id", machineId);
+            }
         }
 
         [Fact]
@@ -157,7 +170,7 @@ namespace Tests
 
                 TestEnvironment.Until(() => ui.PendingActions.Any(), "the update offer");
                 var offer = Assert.IsType<NewClientUpdateAction>(ui.PendingActions.Single());
-                Assert.Equal(("show-link", temporary + "client.deb"), (offer.UpdateState, offer.UpdateLink));
+                Assert.Equal(("show-link", downloads + "client-1.deb"), (offer.UpdateState, offer.UpdateLink));
                 Assert.Equal(File.ReadAllBytes(temporary + "client.deb"), File.ReadAllBytes(downloads + "client-1.deb"));
                 Assert.True(ui.HasPendingVersionUpdate);
 
@@ -221,6 +234,8 @@ namespace Tests
             var after = new UserSettings();
             after.Open();
             Assert.Equal("", after.GetValue("ControllerUrl"));
+            after.SetValue("ControllerUrl", "controller.example");
+            Assert.Null(new SettingsManager().ControllerUrl);
         }
 
         private static string AdministratorFile(TestController controller, string credentials)

@@ -102,12 +102,13 @@ namespace Stratus.LinuxClient.Shared
             {
                 var origSize = new FileInfo(filePath).Length;
                 // When a file of the same size already sits at the destination, the same path
-                // comes back. The existence check below then treats it as an earlier copy of this
-                // package and re-verifies it instead of copying.
+                // comes back. The check below then treats it as an earlier copy of this package
+                // and re-verifies it instead of copying. A taken name of another size makes the
+                // copy fail.
                 destination = RenameIfExists(origSize, destination);
 
                 Debug.Log.Info("Copying file to: " + destination.Trim());
-                if (File.Exists(destination))
+                if (File.Exists(destination) && new FileInfo(destination).Length == origSize)
                 {
                     // The existing file is offered only after its own signature check succeeds. A
                     // failed check leaves it in place and offers nothing.
@@ -123,9 +124,7 @@ namespace Stratus.LinuxClient.Shared
                 return;
             }
 
-            // The link offered to the user points at the temporary download, not at the copy in
-            // the download folder.
-            CreateUpgradeAction(filePath);
+            CreateUpgradeAction(destination);
         }
 
         private void CreateUpgradeAction(string filePath)
@@ -228,7 +227,7 @@ namespace Stratus.LinuxClient.Shared
 
                 // Exited fires only because EnableRaisingEvents is set. The callback then runs on
                 // a thread-pool thread, not on the caller's thread.
-                p.Exited += (sender, e) => { verifyCallback(sender, e, filePath); };
+                p.Exited += (sender, e) => { verifyCallback(sender, e, filePath); p.Dispose(); };
 
                 p.Start();
             }

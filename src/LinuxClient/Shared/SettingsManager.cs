@@ -147,7 +147,7 @@ namespace Stratus.LinuxClient.Shared
 
                 // A stored URL that is not well formed is cleared on read, so later reads return
                 // null without re-checking.
-                if (Uri.IsWellFormedUriString(controllerUrl, UriKind.RelativeOrAbsolute))
+                if (Uri.IsWellFormedUriString(controllerUrl, UriKind.Absolute))
                 {
                     return new Uri(controllerUrl);
                 }
@@ -369,7 +369,7 @@ namespace Stratus.LinuxClient.Shared
             var defaultPath = Path.Combine(Constants.HomeDir, "Downloads/");
             try
             {
-                var p = new Process
+                using var p = new Process
                 {
                     StartInfo =
                     {

@@ -34,7 +34,7 @@ namespace Stratus.LinuxClient.Shared
                 var osName = GetOsName();
                 var idLike = GetIdLike();
                 var osVersion = GetOsVersion();
-                var osArch = Environment.Is64BitOperatingSystem ? "x64" : "x86";
+                var osArch = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
                 return new Os(osName, "linux", osVersion, "desktop", osArch, DeviceInfo.MachineName, idLike);
             }
         }
@@ -48,7 +48,7 @@ namespace Stratus.LinuxClient.Shared
 
         /// <summary>
         /// The first valid GUID stored in settings is reused. Otherwise the ID comes from
-        /// /etc/machine-id, or from a random GUID, and is stored for later calls.
+        /// /etc/machine-id when it holds one, or from a random GUID, and is stored for later calls.
         /// </summary>
         private string GetDeviceId()
         {
@@ -60,11 +60,11 @@ namespace Stratus.LinuxClient.Shared
             }
 
             string deviceId;
-            if (File.Exists("/etc/machine-id"))
+            // machine-id holds 32 hex characters, the "N" format, with a trailing newline. An empty
+            // or placeholder file falls back to a random ID.
+            if (File.Exists("/etc/machine-id") && Guid.TryParse(File.ReadAllText("/etc/machine-id"), out var machineId))
             {
-                // machine-id holds 32 hex characters, which the Guid constructor accepts as the
-                // "N" format. Surrounding whitespace from the trailing newline is tolerated.
-                deviceId = new Guid(File.ReadAllText("/etc/machine-id")).ToString("D");
+                deviceId = machineId.ToString("D");
             }
             else
             {

@@ -93,7 +93,15 @@ namespace Stratus.LinuxClient.Shared.Service
         public ICommunicationServer Create(bool start = true)
         {
             var socket = new ServerSocket();
-            socket.Start();
+            try
+            {
+                socket.Start();
+            }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
             return socket;
         }
     }
