@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using CommandLine.Text;
 using Shared.Client;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -64,6 +65,24 @@ namespace Tests
             var credentials = new SecureStorage().FetchCredentials();
             Assert.Equal(("alice", "second"), (credentials.Username, credentials.Password));
             Assert.Single(new Keychain("EvsaTix SDP").FindKeys("password", "Evsatix SDP"));
+
+            var storage = new SecureStorage();
+            storage.StoreOnBoardingCookie("old.example", "old");
+            storage.StoreOnBoardingCookie("new.example", "new");
+            storage.MigrateNextCaCertificate("controller", "old", "new");
+            Assert.Equal(("old", "new"), (storage.FetchOnBoardingCookie("old.example"), storage.FetchOnBoardingCookie("new.example")));
+            storage.StoreOnBoardingCookie("old.example", null);
+            Assert.Null(storage.FetchOnBoardingCookie("old.example"));
+            storage.Wipe();
+            Assert.Null(storage.FetchCredentials().Password);
+        }
+
+        [Fact]
+        public void SentenceBuilderInstalledAsTheLibrarysFactoryKeepsTheStockTexts()
+        {
+            SentenceBuilder.Factory = () => new MacOSSentenceBuilder();
+            var builder = SentenceBuilder.Create();
+            Assert.Equal(("Required.", "Display this help screen."), (builder.RequiredWord(), builder.HelpCommandText(true)));
         }
 
         [Fact]

@@ -50,6 +50,19 @@ namespace Foundation
 
         public static string FromHandle(nint handle) => Marshal.PtrToStringUTF8(handle);
 
+        /// <summary>
+        /// An owned handle is a native string that the caller created; it is freed once read.
+        /// </summary>
+        public static string FromHandle(nint handle, bool owns)
+        {
+            var value = FromHandle(handle);
+            if (owns)
+            {
+                Marshal.FreeCoTaskMem(handle);
+            }
+            return value;
+        }
+
         public static NSString FromData(NSData data, NSStringEncoding encoding) => new NSString(Encoding.UTF8.GetString(data.Bytes));
 
         public override string ToString() => _value;

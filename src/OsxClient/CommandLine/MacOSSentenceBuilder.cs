@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using CommandLine;
 using CommandLine.Text;
 
@@ -16,8 +17,9 @@ namespace Stratus.OsxClient.CommandLine
         public MacOSSentenceBuilder()
         {
             // The default builder is kept so the overrides below can delegate to the stock
-            // wording.
-            _defaultBuilder = Create();
+            // wording. It is made directly: Create() calls the factory, which may build this class.
+            _defaultBuilder = (SentenceBuilder) Activator.CreateInstance(
+                typeof(SentenceBuilder).GetNestedType("DefaultSentenceBuilder", BindingFlags.NonPublic), true);
         }
         public override Func<string> RequiredWord => () => "Required.";
         public override Func<string> OptionGroupWord => _defaultBuilder.OptionGroupWord;

@@ -137,9 +137,7 @@ namespace Stratus.OsxClient.Shared
         {
             while (true)
             {
-                // This query looks for GenericPassword, while the items written here are
-                // InternetPassword.
-                var items = SecKeyChain.QueryAsRecord(new SecRecord(SecKind.GenericPassword)
+                var items = SecKeyChain.QueryAsRecord(new SecRecord(SecKind.InternetPassword)
                 {
                     Service = serviceName,
                     Label = serviceName,
@@ -153,7 +151,7 @@ namespace Stratus.OsxClient.Shared
 
                 foreach (var item in items)
                 {
-                    var status = SecKeyChain.Remove(new SecRecord(SecKind.GenericPassword)
+                    var status = SecKeyChain.Remove(new SecRecord(SecKind.InternetPassword)
                     {
                         Account = item.Account,
                         ValueData = item.ValueData
@@ -167,8 +165,8 @@ namespace Stratus.OsxClient.Shared
         }
 
         /// <summary>
-        /// Moves each matching item in two steps: remove, then add. A failed removal is logged, but
-        /// the add still goes ahead.
+        /// Moves each matching item in two steps: add under the new name, then remove the old one. A
+        /// failed add, e.g. when the new name is taken, keeps the old item; a failed removal is logged.
         /// </summary>
         public void RenameKeys(string oldPrefix, string newPrefix, string comment = "Evsatix SDP")
         {
@@ -188,6 +186,14 @@ namespace Stratus.OsxClient.Shared
                  // Replace changes every occurrence of the prefix, not only the leading one.
                  var newKey = item.Account.Replace(oldPrefix, newPrefix);
                  Log.Info($"Renaming keychain entry '${item.Account}' to '${newKey}'.");
+                 var r = PasswordRecord(newKey, comment);
+                 r.ValueData = item.ValueData;
+                 if (SecKeyChain.Add(r) != SecStatusCode.Success)
+                 {
+                     Log.Warn($"Failed to add key '{newKey}' while renaming; '{item.Account}' stays.");
+                     continue;
+                 }
+
                  var status = SecKeyChain.Remove(new SecRecord(SecKind.InternetPassword)
                  {
                      Account = item.Account,
@@ -198,10 +204,6 @@ namespace Stratus.OsxClient.Shared
                  {
                      Log.Warn($"Failed to remove key '${item.Account}' while renaming.");
                  }
-                 
-                 var r = PasswordRecord(newKey, comment);
-                 r.ValueData = item.ValueData;
-                 SecKeyChain.Add(r);
              }
         }
 

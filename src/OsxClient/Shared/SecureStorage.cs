@@ -74,7 +74,7 @@ namespace Stratus.OsxClient.Shared
         {
             if (string.IsNullOrEmpty(value))
             {
-                _keychain.DeletePassword(name, SDPTag);
+                _keychain.DeletePassword(name, comment);
             }
             else
             {

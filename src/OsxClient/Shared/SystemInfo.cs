@@ -45,15 +45,14 @@ namespace Stratus.OsxClient.Shared
             uint newlen);
         
         /// <summary>
-        /// The architecture is only told apart as 64 or 32 bit. Every 64-bit system, on any CPU,
-        /// reports "x64".
+        /// The architecture is the OS's, e.g. "x64" or "arm64".
         /// </summary>
         public Os OsInformation => 
             new Os(ReadableOSName(), 
                 "osx", 
                 GetOSVersion(),
                 "desktop", 
-                Environment.Is64BitOperatingSystem? "x64":"x86", 
+                RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(), 
                 DeviceInfo.MachineName,
                 null);
 
@@ -84,11 +83,11 @@ namespace Stratus.OsxClient.Shared
 
         public bool IsFirewallEnabled()
         {
-            // Runs the defaults tool. Only an exact output of "1" counts as enabled, so other
-            // non-zero states read as disabled.
+            // Runs the defaults tool. "1" is on for specific services, "2" blocks all incoming
+            // connections; any other output reads as disabled.
             var globalState = ConsoleExecutor.Execute("defaults", 
                 "read /Library/Preferences/com.apple.alf globalstate");
-            return globalState == "1";
+            return globalState == "1" || globalState == "2";
         }
 
         public int SystemIdleTime
@@ -119,7 +118,7 @@ namespace Stratus.OsxClient.Shared
 
         /// <summary>
         /// The platform expert handle is released after the property read. Releasing it earlier
-        /// would leave the registry entry invalid.
+        /// would leave the registry entry invalid. The created property is released once read.
         /// </summary>
         static string GetSerialNumber()
         {
@@ -131,7 +130,7 @@ namespace Stratus.OsxClient.Shared
                 var serialNumberAsCFString = IORegistryEntryCreateCFProperty(platformExpert, key.Handle, IntPtr.Zero, 0);
                 if (serialNumberAsCFString != IntPtr.Zero)
                 {
-                    serialNumber = NSString.FromHandle(serialNumberAsCFString);
+                    serialNumber = NSString.FromHandle(serialNumberAsCFString, true);
                 }
 
                 IOObjectRelease(platformExpert);
@@ -179,7 +178,7 @@ namespace Stratus.OsxClient.Shared
             var productVersion = new Version(GetOSVersionWithoutBuildNo());
 
             //https://developer.apple.com/library/archive/documentation/DeviceInformation/Reference/iOSDeviceCompatibility/SoftwareCompatibility/SoftwareCompatibility.html
-            if (productVersion > new Version("10.14"))
+            if (productVersion >= new Version("10.15"))
             {
                 return $"macOS {GetOSVersionWithoutBuildNo()}";
             }
