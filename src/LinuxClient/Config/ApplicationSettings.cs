@@ -26,8 +26,7 @@ namespace Stratus.LinuxClient.Config
 
         private static string GetAppDataHome()
         {
-            var appConfigPath = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            return appConfigPath;
+            return Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         }
 
         /// <summary>

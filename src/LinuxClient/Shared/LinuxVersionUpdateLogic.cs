@@ -18,8 +18,8 @@ namespace Stratus.LinuxClient.Shared
     public class LinuxVersionUpdateLogic : IVersionUpdateLogic
     {
         protected readonly global::Shared.Client.App.Interfaces.ISettingsManager DefaultsManager;
-        private readonly string InstallerDownloadTempPath;
-        private readonly string UserDownloadDirectory;
+        private readonly string _installerDownloadTempPath;
+        private readonly string _userDownloadDirectory;
 
         private bool _pendingUpdate;
         private string _verifiedUpdateLink;
@@ -31,9 +31,9 @@ namespace Stratus.LinuxClient.Shared
         public LinuxVersionUpdateLogic(IActionCenterProvider actionCenter, string installerDownloadTempPath, string userDownloadDirectory)
         {
             _actionCenter = actionCenter;
-            InstallerDownloadTempPath = installerDownloadTempPath;
-            UserDownloadDirectory = userDownloadDirectory;
-            _fileDownloader = new LinuxFileDownloader(InstallerDownloadTempPath);
+            _installerDownloadTempPath = installerDownloadTempPath;
+            _userDownloadDirectory = userDownloadDirectory;
+            _fileDownloader = new LinuxFileDownloader(_installerDownloadTempPath);
             _fileDownloader.OnDownloadCompleted += HandleOnDownloadCompleted;
             _fileDownloader.OnDownloadErrored += HandleOnDownloadErrored;
         }
@@ -72,16 +72,16 @@ namespace Stratus.LinuxClient.Shared
         private void VerifyFinished(object sender, EventArgs e, string filePath)
         {
             var p = (Process)sender;
-            var ExitCode = p.ExitCode;
+            var exitCode = p.ExitCode;
             var output = p.StandardOutput.ReadToEnd();
 
-            Debug.Log.Info($"ExitCode: {ExitCode}");
+            Debug.Log.Info($"ExitCode: {exitCode}");
             Debug.Log.Info("output: " + output);
 
-            if (ExitCode > 0 || !output.Contains("GOODSIG"))
+            if (exitCode > 0 || !output.Contains("GOODSIG"))
             {
                 Debug.Log.Error(
-                    $"Veryfying installer signature failed with {ExitCode}:{output}. Deleting untrusted file.");
+                    $"Veryfying installer signature failed with {exitCode}:{output}. Deleting untrusted file.");
                 try
                 {
                     File.Delete(filePath);
@@ -97,7 +97,7 @@ namespace Stratus.LinuxClient.Shared
                 return;
             }
 
-            var destination = Path.Combine(UserDownloadDirectory, Path.GetFileName(filePath));
+            var destination = Path.Combine(_userDownloadDirectory, Path.GetFileName(filePath));
             try
             {
                 var origSize = new FileInfo(filePath).Length;
@@ -191,7 +191,7 @@ namespace Stratus.LinuxClient.Shared
                 filename = filename.Replace($".{packageType}", $"-1.{packageType}");
             }
 
-            destination = Path.Combine(UserDownloadDirectory, filename);
+            destination = Path.Combine(_userDownloadDirectory, filename);
             return RenameIfExists(origSize, destination, tryNumber + 1);
         }
 

@@ -17,14 +17,13 @@ namespace Stratus.LinuxClient.Shared
         private readonly bool _available;
 
         /// <summary>
-        /// The application name is passed as both the name and the client version when the keyring
-        /// is initialised.
+        /// The application name is passed as both the application and the keyring name when the
+        /// keyring is initialised.
         /// </summary>
         public SecureStorage(SettingsManager settingsManager, string applicationName)
         {
             _settingsManager = settingsManager;
-            string clientVersion = applicationName;
-            _available = LibSecretWrapper.credential_storage_init(applicationName, clientVersion);
+            _available = LibSecretWrapper.credential_storage_init(applicationName, applicationName);
         }
 
         /// <summary>

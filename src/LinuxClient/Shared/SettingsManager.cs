@@ -30,7 +30,7 @@ namespace Stratus.LinuxClient.Shared
         private const string FirstStartPref = "firstStartPref";
         private const string UserApprovalPref = "userApprovalPref";
         private const string DisplayNamePref = "displayNamePref";
-        private const string HasPendingVersionUpdateRef = "hasPendingVersionUpdate";
+        private const string HasPendingVersionUpdatePref = "hasPendingVersionUpdate";
 
         private readonly ApplicationSettings _applicationSettings;
         private readonly UserSettings _userSettings;
@@ -349,8 +349,8 @@ namespace Stratus.LinuxClient.Shared
 
         public bool HasPendingVersionUpdate
         {
-            get => _userSettings.GetBoolean(HasPendingVersionUpdateRef, defaultValue: false);
-            set => _userSettings.SetBoolean(HasPendingVersionUpdateRef, value);
+            get => _userSettings.GetBoolean(HasPendingVersionUpdatePref, defaultValue: false);
+            set => _userSettings.SetBoolean(HasPendingVersionUpdatePref, value);
         }
 
         public void Wipe()

@@ -109,14 +109,14 @@ namespace Stratus.LinuxClient.Shared
                     var lines =
                         File.ReadAllText("/etc/os-release").Split(new[] {"\n", Environment.NewLine},
                             StringSplitOptions.None);
-                    var pretyNameVersions = lines
+                    var matchingLines = lines
                         .Select(line => line.Split(new[] {"="}, StringSplitOptions.None))
                         .Where(x => x[0] == key)
                         .ToArray();
 
-                    if (pretyNameVersions.Length > 0)
+                    if (matchingLines.Length > 0)
                     {
-                        return pretyNameVersions[0][1].Trim('\"');
+                        return matchingLines[0][1].Trim('\"');
                     }
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)

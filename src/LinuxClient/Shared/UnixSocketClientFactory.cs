@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using System.Net.Sockets;
 using Mono.Unix;
 using Shared.Openssl;
@@ -36,7 +35,7 @@ namespace Stratus.LinuxClient.Shared
             {
 
                 var client = new SocketCommunication(rawsocket, _connectTimeout, _socketPath + " connection");
-                client.Connect((EndPoint) endpoint);
+                client.Connect(endpoint);
                 return new TextLineStreamToMessageCommunication(client);
             }
             catch (Exception)

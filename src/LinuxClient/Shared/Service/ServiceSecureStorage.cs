@@ -47,7 +47,7 @@ namespace Stratus.LinuxClient.Shared.Service
 
         public List<SecureCertificate> FetchAuthenticationCertificates()
         {
-            var certificate = FetchConfiguredAuthenticatedCertificate();
+            var certificate = FetchConfiguredAuthenticationCertificate();
             var certificateList = new List<SecureCertificate>();
             if (certificate != null)
             {
@@ -90,8 +90,7 @@ namespace Stratus.LinuxClient.Shared.Service
                 // Loaded with an empty password and re-exported as DER, so a PEM or DER file both
                 // yield the same base64 output.
                 var cert = new X509Certificate2(caCertPath, "", X509KeyStorageFlags.Exportable);
-                var base64EncodedCaCert = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
-                return base64EncodedCaCert;
+                return Convert.ToBase64String(cert.Export(X509ContentType.Cert));
             }
             catch (FileNotFoundException) {
                 Log.Error("CA cert file not found: " + caCertPath);
@@ -216,7 +215,7 @@ namespace Stratus.LinuxClient.Shared.Service
             return false;
         }
 
-        private X509Certificate2 FetchConfiguredAuthenticatedCertificate()
+        private X509Certificate2 FetchConfiguredAuthenticationCertificate()
         {
             var path = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
                 FileConfigurator.AuthenticationCertificatePathIdentifier);
@@ -231,7 +230,7 @@ namespace Stratus.LinuxClient.Shared.Service
         /// </summary>
         public byte[] SignSecureCertificateData(SecureCertificate certificate, byte[] dataToSign, out bool requiresPin)
         {
-            var certificateFromConfig = FetchConfiguredAuthenticatedCertificate();
+            var certificateFromConfig = FetchConfiguredAuthenticationCertificate();
             requiresPin = false;
             return certificateFromConfig != null
                 ? LinuxCertificateManager.SignDataSHA512RSA(certificateFromConfig, dataToSign, out requiresPin)
@@ -240,7 +239,7 @@ namespace Stratus.LinuxClient.Shared.Service
 
         public byte[] FetchSecureCertificateDer(SecureCertificate certificate)
         {
-            var certificateFromConfig = FetchConfiguredAuthenticatedCertificate();
+            var certificateFromConfig = FetchConfiguredAuthenticationCertificate();
             return certificateFromConfig == null ? null : CertificateManager.ExtractDer(certificateFromConfig);
         }
     }
