@@ -49,17 +49,17 @@ namespace Stratus.OsxClient.Application
             Console.InputEncoding = Encoding.UTF8;
             using (var stream = new StreamReader(Console.OpenStandardInput(), Console.InputEncoding))
             {
-                string done;
+                string line;
                 do
                 {
                     var b = new StringBuilder();
                     // ReadLine returns null at end of input; Append(null) adds nothing, so the
                     // last pass adds no entry.
-                    done = stream.ReadLine();
-                    b.Append(done);
+                    line = stream.ReadLine();
+                    b.Append(line);
                     if (b.ToString().Trim() != "")
                         data.Add(b.ToString().Trim());
-                } while (done != null);
+                } while (line != null);
             }
 
             // Lines are joined with no separator, so any string value that spans lines loses its
@@ -94,8 +94,8 @@ namespace Stratus.OsxClient.Application
                 FIDO2Communication = new FIDO2OverUSBCommunication()
             };
 
-            var tcpFactory = new UnixSocketClientFactory("/var/run/.evsatix.driver.socket", _settingsManager.TimeoutSettings.ConnectionTimeout);
-            var logicFactory = new LogicFactory(configuration, tcpFactory, uiService, updateLogic, ClientType.User, false);
+            var driverFactory = new UnixSocketClientFactory("/var/run/.evsatix.driver.socket", _settingsManager.TimeoutSettings.ConnectionTimeout);
+            var logicFactory = new LogicFactory(configuration, driverFactory, uiService, updateLogic, ClientType.User, false);
             // The uid in the path gives each user a separate socket.
             var unixSocketPath = $"/tmp/evsatix.service.{Syscall.getuid()}.sock";
 

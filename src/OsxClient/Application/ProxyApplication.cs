@@ -34,6 +34,7 @@ namespace Stratus.OsxClient.Application
             Log.Logger = new CompositeLogger(
                 new ConsoleLog(true),
                 new AslLog(),
+                // The "lite" file prefix keeps these logs apart from the full client's "log" files.
                 new FileLog(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".evsatixsdp", "log"), "lite")
             );
         }
@@ -47,8 +48,6 @@ namespace Stratus.OsxClient.Application
             var updatesLogic = new NullVersionUpdateLogic();
 
             var proxyAutoConfig = new MacOSProxyAutoConfig();
-            // The logs use the "lite" file prefix, which keeps them apart from the full client's
-            // "log" files.
             var vpnDevice = new ProxyVpnDevice(proxyAutoConfig, "localhost", 3128, 3198, 10);
             var driver = new ProxyVpnDriver(vpnDevice);
 

@@ -206,9 +206,7 @@ namespace Stratus.OsxClient.CommandLine
             {
                 // The options are built by the parameterless constructor, so every option keeps
                 // its property default and no parser defaults are applied.
-                var result = new T1();
-              
-                return parsedFunc1(result);
+                return parsedFunc1(new T1());
             }
 
             // For errors, a missing verb or a version request, the help text is written to the

@@ -95,7 +95,7 @@ namespace Stratus.OsxClient.Shared
 			ASL_QUERY_OP_EQUAL = 1
 		}
         
-        private readonly bool useUniversalLog;
+        private readonly bool _useUniversalLog;
 
 		readonly IntPtr _handle;
 
@@ -113,12 +113,12 @@ namespace Stratus.OsxClient.Shared
 
             var osVersion = new Version(SystemInfo.GetOSVersionWithoutBuildNo());
             // On 10.12 and later _handle and _message stay zero and are never used.
-            useUniversalLog = osVersion >= new Version("10.12");
+            _useUniversalLog = osVersion >= new Version("10.12");
             
-            if (!useUniversalLog)
+            if (!_useUniversalLog)
             {
                 _handle = asl_open(APP_NAME, APP_IDENTIFIER, Option.NoDelay);
-                _message = asl_new(0);
+                _message = asl_new((uint)MessageOption.ASL_TYPE_MSG);
                 // A read UID of -1 lets non-root users read these messages.
                 asl_set(_message, ASL_KEY_READ_UID, "-1");
             }
@@ -148,11 +148,11 @@ namespace Stratus.OsxClient.Shared
 		{
 			lock (this)
 			{
-                if (!useUniversalLog)
+                if (!_useUniversalLog)
                 {
                     // The text is passed as a printf format, so "%" is doubled to print literally.
                     // The ASL level is always 5, notice, whatever the level asked for.
-                    asl_log(_handle, _message, 5, output?.Replace("%", "%%"));
+                    asl_log(_handle, _message, (int)Level.ASL_LEVEL_NOTICE, output?.Replace("%", "%%"));
                 } else
                 {
                     unified_log((int)level, output);

@@ -21,13 +21,13 @@ namespace Stratus.OsxClient.Shared
         private const string USER_APPROVAL = "user_approval";
         private const string PROFILE = "profile";
 
-        private readonly UserSettings userSettings = new UserSettings();
+        private readonly UserSettings _userSettings = new UserSettings();
 
         public DefaultsManager()
         {
             // Only the script timeout can be changed by the user; it defaults to 5000. The other
             // timeout values are fixed.
-            TimeoutSettings = new TimeoutSettings(25, 10, 100, userSettings.GetInteger(RUN_SCRIPT_TIMEOUT, 5000), 5000, 300000);
+            TimeoutSettings = new TimeoutSettings(25, 10, 100, _userSettings.GetInteger(RUN_SCRIPT_TIMEOUT, 5000), 5000, 300000);
         }
         public bool IsService { get; set; }
 
@@ -35,7 +35,7 @@ namespace Stratus.OsxClient.Shared
         {
             get
             {
-                var value = userSettings.GetString(CONTROLLER_URL, null);
+                var value = _userSettings.GetString(CONTROLLER_URL, null);
                 // An empty string is treated the same as a missing URL, but a malformed value
                 // throws UriFormatException.
                 return string.IsNullOrEmpty(value) ? null : new Uri(value);
@@ -46,27 +46,27 @@ namespace Stratus.OsxClient.Shared
                 // again.
                 if (value != null)
                 {
-                    userSettings.SetString(CONTROLLER_URL, value.ToString());
+                    _userSettings.SetString(CONTROLLER_URL, value.ToString());
                 }
                 else
                 {
-                    userSettings.Remove(CONTROLLER_URL);
+                    _userSettings.Remove(CONTROLLER_URL);
                 }
             }
         }
 
         public byte[] SelectedProvider
         {
-            get => userSettings.GetBytes(SELECTED_PROVIDER);
+            get => _userSettings.GetBytes(SELECTED_PROVIDER);
             set
             {
                 if (value != null)
                 {
-                    userSettings.SetBytes(SELECTED_PROVIDER, value);
+                    _userSettings.SetBytes(SELECTED_PROVIDER, value);
                 }
                 else
                 {
-                    userSettings.Remove(SELECTED_PROVIDER);
+                    _userSettings.Remove(SELECTED_PROVIDER);
                 }
             }
         }
@@ -77,38 +77,38 @@ namespace Stratus.OsxClient.Shared
 
         public bool AutoStart
         {
-            get => userSettings.GetBool(AUTOSTART);
-            set => userSettings.SetBool(AUTOSTART, value);
+            get => _userSettings.GetBool(AUTOSTART);
+            set => _userSettings.SetBool(AUTOSTART, value);
         }
 
         public bool AutoSaml
         {
-            get => userSettings.GetBool(AUTOSAML);
-            set => userSettings.SetBool(AUTOSAML, value);
+            get => _userSettings.GetBool(AUTOSAML);
+            set => _userSettings.SetBool(AUTOSAML, value);
         }
 
         public string DisplayName
         {
-            get => userSettings.GetString(DISPLAY_NAME, null);
-            set => userSettings.SetString(DISPLAY_NAME, value);
+            get => _userSettings.GetString(DISPLAY_NAME, null);
+            set => _userSettings.SetString(DISPLAY_NAME, value);
         }
         
         public string Profile
         {
-            get => userSettings.GetString(PROFILE, null);
-            set => userSettings.SetString(PROFILE, value);
+            get => _userSettings.GetString(PROFILE, null);
+            set => _userSettings.SetString(PROFILE, value);
         }
 
         public bool HasPendingVersionUpdate
         {
-            get => userSettings.GetBool(PENDING_UPDATE);
-            set => userSettings.SetBool(PENDING_UPDATE, value);
+            get => _userSettings.GetBool(PENDING_UPDATE);
+            set => _userSettings.SetBool(PENDING_UPDATE, value);
         }
 
         public bool HasUserApproval
         {
-            get => userSettings.GetBool(USER_APPROVAL);
-            set => userSettings.SetBool(USER_APPROVAL, value);
+            get => _userSettings.GetBool(USER_APPROVAL);
+            set => _userSettings.SetBool(USER_APPROVAL, value);
         }
 
         public string ManagedAppConfig { get; set; }
@@ -124,7 +124,7 @@ namespace Stratus.OsxClient.Shared
         
         public void Wipe()
         {
-            userSettings.Wipe();
+            _userSettings.Wipe();
         }
     }
 }

@@ -42,11 +42,11 @@ namespace Stratus.OsxClient.Shared
     /// </summary>
     public class Keychain
     {
-        private readonly string serviceName;
+        private readonly string _serviceName;
 
         public Keychain(string serviceName)
         {
-            this.serviceName = serviceName;
+            _serviceName = serviceName;
         }
 
         /// <summary>
@@ -116,9 +116,9 @@ namespace Stratus.OsxClient.Shared
         {
             var result = new SecRecord(SecKind.InternetPassword)
             {
-                Service = serviceName,
+                Service = _serviceName,
                 Account = username.ToLowerInvariant(),
-                Label = serviceName,
+                Label = _serviceName,
                 Comment = comment,
                 MatchCaseInsensitive = true
             };
@@ -139,8 +139,8 @@ namespace Stratus.OsxClient.Shared
             {
                 var items = SecKeyChain.QueryAsRecord(new SecRecord(SecKind.InternetPassword)
                 {
-                    Service = serviceName,
-                    Label = serviceName,
+                    Service = _serviceName,
+                    Label = _serviceName,
                     Accessible = SecAccessible.WhenUnlocked
                 }, 100, out _);
 
@@ -175,8 +175,8 @@ namespace Stratus.OsxClient.Shared
             */
             var items = SecKeyChain.QueryAsRecord(new SecRecord(SecKind.InternetPassword)
             {
-                Service = serviceName,
-                Label = serviceName,
+                Service = _serviceName,
+                Label = _serviceName,
                 Comment = comment,
                 Accessible = SecAccessible.WhenUnlocked
             }, 100, out _)?.Where(rec => rec.Account.StartsWith(oldPrefix)) ?? new SecRecord[] {};
@@ -186,9 +186,9 @@ namespace Stratus.OsxClient.Shared
                  // Replace changes every occurrence of the prefix, not only the leading one.
                  var newKey = item.Account.Replace(oldPrefix, newPrefix);
                  Log.Info($"Renaming keychain entry '${item.Account}' to '${newKey}'.");
-                 var r = PasswordRecord(newKey, comment);
-                 r.ValueData = item.ValueData;
-                 if (SecKeyChain.Add(r) != SecStatusCode.Success)
+                 var newRecord = PasswordRecord(newKey, comment);
+                 newRecord.ValueData = item.ValueData;
+                 if (SecKeyChain.Add(newRecord) != SecStatusCode.Success)
                  {
                      Log.Warn($"Failed to add key '{newKey}' while renaming; '{item.Account}' stays.");
                      continue;
@@ -233,8 +233,8 @@ namespace Stratus.OsxClient.Shared
         {
            var items =  SecKeyChain.QueryAsRecord(new SecRecord(SecKind.InternetPassword)
                 {
-                    Service = serviceName,
-                    Label = serviceName,
+                    Service = _serviceName,
+                    Label = _serviceName,
                     Comment = comment,
                     Accessible = SecAccessible.WhenUnlocked
                 }, 100, out _);

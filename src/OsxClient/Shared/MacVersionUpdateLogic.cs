@@ -15,13 +15,13 @@ namespace Stratus.OsxClient.Shared
 {
     public class MacVersionUpdateLogic: VersionUpdateLogic
     {
-        private readonly string _installerDownloadDestionationPath;
+        private readonly string _installerDownloadDestinationPath;
 
         public MacVersionUpdateLogic(ISettingsManager defaultsManager, IActionCenterProvider actionCenter,
-            string installerDownloadTempPath, string installerDownloadDestionationPath)
+            string installerDownloadTempPath, string installerDownloadDestinationPath)
             : base(defaultsManager, actionCenter, installerDownloadTempPath, new MacFileDownloader(installerDownloadTempPath))
         {
-            _installerDownloadDestionationPath = installerDownloadDestionationPath;
+            _installerDownloadDestinationPath = installerDownloadDestinationPath;
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace Stratus.OsxClient.Shared
 
                 if (!string.IsNullOrEmpty(lastDownloadedFile))
                 {
-                    var destinationDir = Directory.GetParent(_installerDownloadDestionationPath);
+                    var destinationDir = Directory.GetParent(_installerDownloadDestinationPath);
                     // A newly made parent folder gets mode 0755.
                     if (!destinationDir.Exists)
                     {
@@ -58,7 +58,7 @@ namespace Stratus.OsxClient.Shared
                         Syscall.chmod(destinationDir.FullName, FilePermissions.S_IRWXU | FilePermissions.S_IRGRP | FilePermissions.S_IXGRP |
                             FilePermissions.S_IROTH | FilePermissions.S_IXOTH);
                     }
-                    var destFilePath = Path.Combine(_installerDownloadDestionationPath, Path.GetFileName(lastDownloadedFile));
+                    var destFilePath = Path.Combine(_installerDownloadDestinationPath, Path.GetFileName(lastDownloadedFile));
                     // File.Move throws if the target already exists. That IOException is caught,
                     // and the update is reported as failed.
                     File.Move(lastDownloadedFile, destFilePath);

@@ -78,7 +78,7 @@ namespace Stratus.OsxClient.Shared
             }
             else
             {
-                _keychain.SetPassword(name, value ?? string.Empty, comment, description);
+                _keychain.SetPassword(name, value, comment, description);
             }
         }
 

@@ -20,18 +20,18 @@ namespace Stratus.OsxClient.Shared
     /// </summary>
     public class SystemInfo: ISystemInformationProvider
     {
-        private const string iokit = "/System/Library/Frameworks/IOKit.framework/IOKit";
+        private const string IOKitLibrary = "/System/Library/Frameworks/IOKit.framework/IOKit";
 
-        [DllImport(iokit, EntryPoint = "IOServiceGetMatchingService")]
+        [DllImport(IOKitLibrary, EntryPoint = "IOServiceGetMatchingService")]
         extern static uint IOServiceGetMatchingService(uint masterPort, nint matching);
 
-        [DllImport(iokit, EntryPoint = "IOServiceMatching")]
+        [DllImport(IOKitLibrary, EntryPoint = "IOServiceMatching")]
         extern static nint IOServiceMatching(string s);
 
-        [DllImport(iokit, EntryPoint = "IORegistryEntryCreateCFProperty")]
+        [DllImport(IOKitLibrary, EntryPoint = "IORegistryEntryCreateCFProperty")]
         extern static nint IORegistryEntryCreateCFProperty(uint entry, nint key, nint allocator, uint options);
 
-        [DllImport(iokit, EntryPoint = "IOObjectRelease")]
+        [DllImport(IOKitLibrary, EntryPoint = "IOObjectRelease")]
         extern static int IOObjectRelease(uint o);
         
         [DllImport("/usr/lib/libSystem.dylib")]
@@ -56,12 +56,12 @@ namespace Stratus.OsxClient.Shared
                 DeviceInfo.MachineName,
                 null);
 
-        public global::Shared.Client.DeviceClaims.Interfaces.DeviceInfo DeviceInfo =>
-            new global::Shared.Client.DeviceClaims.Interfaces.DeviceInfo
+        public DeviceInfo DeviceInfo =>
+            new DeviceInfo
             {
                 // The device id is the IOPlatformUUID, not the hardware serial number. It is empty
                 // when the platform expert service is not found.
-                DeviceId = GetSerialNumber(),
+                DeviceId = GetPlatformUuid(),
                 MachineName = Environment.MachineName,
                 Platform = "desktop.macos.all"
             };
@@ -111,8 +111,7 @@ namespace Stratus.OsxClient.Shared
 
         public ComparableDictionary GetCustomSystemInformation()
         {
-            var claims = new Dictionary<string, object>();
-            return new ComparableDictionary(claims);
+            return new ComparableDictionary(new Dictionary<string, object>());
         }
 
 
@@ -120,22 +119,22 @@ namespace Stratus.OsxClient.Shared
         /// The platform expert handle is released after the property read. Releasing it earlier
         /// would leave the registry entry invalid. The created property is released once read.
         /// </summary>
-        static string GetSerialNumber()
+        static string GetPlatformUuid()
         {
-            var serialNumber = string.Empty;
+            var platformUuid = string.Empty;
             var platformExpert = IOServiceGetMatchingService(0, IOServiceMatching("IOPlatformExpertDevice"));
             if (platformExpert != 0)
             {
                 var key = (NSString)"IOPlatformUUID";
-                var serialNumberAsCFString = IORegistryEntryCreateCFProperty(platformExpert, key.Handle, IntPtr.Zero, 0);
-                if (serialNumberAsCFString != IntPtr.Zero)
+                var platformUuidAsCFString = IORegistryEntryCreateCFProperty(platformExpert, key.Handle, IntPtr.Zero, 0);
+                if (platformUuidAsCFString != IntPtr.Zero)
                 {
-                    serialNumber = NSString.FromHandle(serialNumberAsCFString, true);
+                    platformUuid = NSString.FromHandle(platformUuidAsCFString, true);
                 }
 
                 IOObjectRelease(platformExpert);
             }
-            return serialNumber;
+            return platformUuid;
         }
 
         static string GetSystemProperty(string property)

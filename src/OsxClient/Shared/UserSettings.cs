@@ -41,10 +41,10 @@ namespace Stratus.OsxClient.Shared
 
 		public byte[] GetBytes(string key)
 		{
-			var defaultValue = Defaults.StringForKey(key);
-			if (defaultValue != null && !string.IsNullOrEmpty(defaultValue))
+			var storedValue = Defaults.StringForKey(key);
+			if (storedValue != null && !string.IsNullOrEmpty(storedValue))
 			{
-				return Convert.FromBase64String(defaultValue);
+				return Convert.FromBase64String(storedValue);
 			}
 			return null;
 		}
