@@ -61,22 +61,23 @@ namespace Stratus.LinuxClient.Shared
 
             // Setting values are stored as strings. A missing or non-numeric entry falls back to
             // 5000 for the script timeout and 300000 for the claims interval.
+            var defaults = TimeoutSettings.DefaultTimeouts;
             if (!int.TryParse(_applicationSettings.GetValue(RunScriptTimeoutPref), out int runScriptTimeout))
             {
-                runScriptTimeout = 5000;
+                runScriptTimeout = defaults.RunScriptTimeout;
             }
 
             if (!int.TryParse(_applicationSettings.GetValue(DeviceClaimsUpdateIntervalPref),
                 out int deviceClaimsUpdateInterval))
             {
-                deviceClaimsUpdateInterval = 300000;
+                deviceClaimsUpdateInterval = defaults.DeviceClaimsUpdateInterval;
             }
 
-            TimeoutSettings = new TimeoutSettings(25,
-                10,
-                100,
+            TimeoutSettings = new TimeoutSettings(defaults.ConnectionTimeout,
+                defaults.RequestTimeout,
+                defaults.DownloadTimeout,
                 runScriptTimeout,
-                5000,
+                defaults.RetryInterval,
                 deviceClaimsUpdateInterval);
             InstallerDownloadDestinationPath = GetUserDownloadFolder();
             // A new random temp folder is created per instance, so leftovers from earlier runs are

@@ -27,7 +27,10 @@ namespace Stratus.OsxClient.Shared
         {
             // Only the script timeout can be changed by the user; it defaults to 5000. The other
             // timeout values are fixed.
-            TimeoutSettings = new TimeoutSettings(25, 10, 100, _userSettings.GetInteger(RUN_SCRIPT_TIMEOUT, 5000), 5000, 300000);
+            var defaults = TimeoutSettings.DefaultTimeouts;
+            TimeoutSettings = new TimeoutSettings(defaults.ConnectionTimeout, defaults.RequestTimeout, defaults.DownloadTimeout,
+                _userSettings.GetInteger(RUN_SCRIPT_TIMEOUT, defaults.RunScriptTimeout), defaults.RetryInterval,
+                defaults.DeviceClaimsUpdateInterval);
         }
         public bool IsService { get; set; }
 

@@ -22,12 +22,12 @@ namespace Stratus.LinuxClient.Shared.Service
             {
                 // Only the script timeout is configurable; the other timeout values are fixed
                 // here.
-                var defaultRunScriptTimeout = TimeoutSettings.DefaultTimeouts.RunScriptTimeout;
+                var defaults = TimeoutSettings.DefaultTimeouts;
                 var scriptTimeout = FileConfigurator.ReadInt(FileConfigurator.SettingsSectionIdentifier,
-                    FileConfigurator.RunScriptTimeOutIdentifier, defaultRunScriptTimeout);
+                    FileConfigurator.RunScriptTimeOutIdentifier, defaults.RunScriptTimeout);
                 // A missing or unparsable setting falls back to the default run-script timeout.
-                return new TimeoutSettings(25, 10, 100,
-                    scriptTimeout, 5000, 300000);
+                return new TimeoutSettings(defaults.ConnectionTimeout, defaults.RequestTimeout, defaults.DownloadTimeout,
+                    scriptTimeout, defaults.RetryInterval, defaults.DeviceClaimsUpdateInterval);
             }
         }
 
